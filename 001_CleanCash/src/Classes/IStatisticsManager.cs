@@ -1,0 +1,13 @@
+using CleanCash.Classes.Messages;
+using CleanCash_1_1;
+
+namespace CleanCash.Classes
+{
+	public interface IStatisticsManager
+	{
+		/// <summary>
+		/// Records one receipt attempt together with its outcome.
+		/// </summary>
+		void RegisterReceipt(string posid, string orgno, string unitid, ReceiptType receiptType, CommunicationResult result);
+	}
+}

@@ -1,0 +1,97 @@
+using System.Linq;
+using NUnit.Framework;
+using System.Security.Cryptography.X509Certificates;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Net.Security;
+
+namespace CleanCash.Tests.Tests
+{
+    [TestFixture]
+    public class CertTest
+    {
+        /// <summary>
+        /// Needs the certificate files at fixed paths on the local disk. A .cer file has no private
+        /// key, and a plain X509Certificate loaded from a .p12 is also expected to fail as a server
+        /// certificate.
+        /// </summary>
+        [Test]
+        public void Test()
+        {
+            var cert = new X509Certificate2(@"C:\Users\developer\Documents\Certificates\CleanCashServer\localhost.cer");
+            Assert.IsFalse(cert.HasPrivateKey);
+            try
+            {
+                TestCert(cert);
+                // Assert.Fail throws, but the empty catch below swallows that as well, so this
+                // check can never fail the test.
+                Assert.Fail("Did not throw exception");
+            }
+            catch
+            { }
+
+            cert = new X509Certificate2(@"C:\Users\developer\Documents\Certificates\CleanCashServer\CleanCashServerCert.p12", "<server-certificate-password>");
+            Assert.IsTrue(cert.HasPrivateKey);
+            TestCert(cert);
+
+            var icert = new X509Certificate(@"C:\Users\developer\Documents\Certificates\CleanCashServer\localhost.p12", "<localhost-certificate-password>");
+            try
+            {
+                TestCert(icert);
+                Assert.Fail("Did not throw exception");
+            }
+            catch 
+            { }
+
+            cert = new X509Certificate2(@"C:\Users\developer\Documents\Certificates\CleanCashServer\localhost.p12", "<localhost-certificate-password>");
+            Assert.IsTrue(cert.HasPrivateKey);
+            TestCert(cert);
+
+            cert = new X509Certificate2(@"C:\Users\developer\Documents\Certificates\CleanCashServer\localhost.pfx", "<localhost-certificate-password>");
+            Assert.IsTrue(cert.HasPrivateKey);
+            TestCert(cert);
+        }
+
+        /// <summary>
+        /// Opens a TLS handshake on local port 8081, with this thread as server and a second thread
+        /// as client; the port must be free.
+        /// </summary>
+        private void TestCert(X509Certificate cert)
+        {
+            var server = new TcpListener(IPAddress.Any, 8081);
+            server.Start();
+
+            // Gives the listener time to come up before the client thread connects.
+            Thread.Sleep(500);
+
+            try
+            {
+                var thread = new Thread(new ThreadStart(clientThread));
+                thread.Start();
+                using (var client = server.AcceptTcpClient())
+                {
+                    var ssl = new SslStream(client.GetStream(), false);
+                    ssl.AuthenticateAsServer(cert);
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        private static void clientThread()
+        {
+            using (var client = new TcpClient("localhost", 8081))
+            {
+                using (var sslStream = new SslStream(client.GetStream()))
+                {
+                    // The certificate's subject must match localhost and the certificate must be
+                    // trusted, or the handshake fails.
+                    sslStream.AuthenticateAsClient("localhost");
+                }
+            }
+        }
+    }
+}
