@@ -23,7 +23,7 @@ namespace CleanCash.Classes
 		/// Decides whether a principal may use the given POS.
 		/// </summary>
 		bool CheckAccessToPos(IPrincipal principal, string posId);
-		bool IsInAnyRole(string[] roles);
+		bool IsInAnyRole(params string[] roles);
 		bool IsInRole(string role);
 	}
 }

@@ -1,5 +1,5 @@
 using CleanCash.Classes.Messages;
-using CleanCash_1_1;
+using CleanCash.Api.Interfaces;
 
 namespace CleanCash.Classes
 {

@@ -48,8 +48,8 @@ namespace CleanCash.Classes {
 			set {
 				if (value == null) throw new ArgumentNullException();
 
-				// Must be "JALVATOR" followed by exactly 12 digits, which is 19 characters in all.
-				if (!Regex.IsMatch(value, @"^JALVATOR\d{12}$")) throw new ArgumentException();
+				// Must be "RIHTT" followed by exactly 12 digits, which is 17 characters in all.
+				if (!Regex.IsMatch(value, @"^RIHTT\d{12}$")) throw new ArgumentException();
 
 				_unitId = value;
 			}
@@ -121,7 +121,7 @@ namespace CleanCash.Classes {
 			set {
 				if (value == null) throw new ArgumentNullException();
 
-				if (!Regex.IsMatch(value, @"^JALVATOR\d{12}$")) throw new ArgumentException();
+				if (!Regex.IsMatch(value, @"^RIHTT\d{12}$")) throw new ArgumentException();
 
 				_unitId = value;
 			}

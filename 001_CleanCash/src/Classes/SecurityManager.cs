@@ -16,7 +16,7 @@ namespace CleanCash.Classes
         public readonly string Password;
         public readonly string[] Roles;
 
-        public SecurityRule(AuthenticationMethod authenticationMethod, string[] posId, string username, string password, string[] roles)
+        public SecurityRule(AuthenticationMethod authenticationMethod, string[] posId, string username, string password, params string[] roles)
         {
             // Username and password must not be null; FindUsername and digest authentication rely
             // on both.
@@ -170,7 +170,7 @@ namespace CleanCash.Classes
         /// <summary>
         /// Checks the calling thread's principal; with no principal set, every role check fails.
         /// </summary>
-        public bool IsInAnyRole(string[] roles)
+        public bool IsInAnyRole(params string[] roles)
         {
             if (Thread.CurrentPrincipal == null) return false;
 

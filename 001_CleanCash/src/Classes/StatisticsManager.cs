@@ -3,7 +3,7 @@ using System.Reflection;
 using System.Threading;
 using System.Collections.Generic;
 using CleanCash.Classes.Messages;
-using CleanCash_1_1;
+using CleanCash.Api.Interfaces;
 using log4net;
 
 namespace CleanCash.Classes

@@ -5,9 +5,9 @@ using System.Runtime.InteropServices;
 using System.Globalization;
 using log4net;
 using System.Reflection;
-using CleanCash.Classes.Exceptions;
 
-using c = CleanCash_1_1;
+using CleanCash.Api;
+using c = CleanCash.Api.Interfaces;
 
 namespace CleanCash.Classes
 {
@@ -35,7 +35,7 @@ namespace CleanCash.Classes
         private readonly UnitFlow _flow;
 
         private bool _disposed;
-        private c.Communication _communication;
+        private Communication _communication;
         private string _id;
         private string _connectionString;
         private DateTime _lastAccess;
@@ -221,14 +221,14 @@ namespace CleanCash.Classes
             // classes as a connection failure.
             int extended = _communication != null ? _communication.LastExtendedError : 801;
 
-            if (result == c.CommunicationResult.InvalidParameter)
+            if (result == c.CommunicationResult.RC_E_INVALID_PARAMETER)
             {
                 throw new CleanCashException(FaultCode.InvalidData, "INVALID_DATA",
                                              string.Format("Invalid parameter n.o {0} reported by unit {1} on port {2} when calling {3}", extended, Id.Length>0 ? Id : "Unknown", Portname,
                                                            action));
             }
 
-            if (result == c.CommunicationResult.ErrorMaxModuleRegistration)
+            if (result == c.CommunicationResult.RC_E_LICENSE_EXCEEDED)
             {
                 throw new CleanCashException(FaultCode.LicensesExceeded, "LICENSE_EXCEEDED",
                                              string.Format("Licenses exceeded reported by unit {0} on port {1} when calling {2}", 
@@ -237,11 +237,11 @@ namespace CleanCash.Classes
 
             // Only these extended errors count as a lost link. Any other Error result falls
             // through to ServerInternalError.
-            if (result == c.CommunicationResult.Error && (extended == 305 || extended == 800 || extended == 801))
+            if (result == c.CommunicationResult.RC_E_FAILURE && (extended == 305 || extended == 800 || extended == 801))
                 throw new CleanCashException(FaultCode.NoConnectionWithUnit, "UNIT_COMM_ERROR",
                                              string.Format("Could not communicate with unit on port {0} when calling {1}. Extended error: {2}.", Portname, action, extended));
 
-            if (result != c.CommunicationResult.OK)
+            if (result != c.CommunicationResult.RC_SUCCESS)
             {
                 throw new CleanCashException(FaultCode.ServerInternalError, result.ToString(),
                                              string.Format("Unexpected return code {0} from unit on port {1} when calling {2}. Extended error: {3}.", result, Portname, action, extended));
@@ -263,29 +263,29 @@ namespace CleanCash.Classes
         /// Unknown codes are logged and treated as a communications error, so callers never get an
         /// unmapped status.
         /// </summary>
-        protected UnitMainStatus GetUnitMainStatus(c.Communication comm)
+        protected UnitMainStatus GetUnitMainStatus(Communication comm)
         {
             switch (comm.LastUnitStatus)
             {
-                case c.CommunicationStatus.ProtocolErrorDuringLastRequest:
+                case c.CommunicationStatus.STATUS_PROTOCOL_ERROR:
                     return UnitMainStatus.ProtocolError;
 
-                case c.CommunicationStatus.Ok:
+                case c.CommunicationStatus.STATUS_OK:
                     return UnitMainStatus.Ok;
 
-                case c.CommunicationStatus.StatusChanged:
+                case c.CommunicationStatus.STATUS_WARNING:
                     return UnitMainStatus.Warning;
 
-                case c.CommunicationStatus.UnitError:
+                case c.CommunicationStatus.STATUS_ERROR:
                     return UnitMainStatus.Error;
 
-                case c.CommunicationStatus.UnitStopped:
+                case c.CommunicationStatus.STATUS_FATAL_ERROR:
                     return UnitMainStatus.FatalError;
 
-                case c.CommunicationStatus.UnitBusy:
+                case c.CommunicationStatus.STATUS_BUSY:
                     return UnitMainStatus.Busy;
 
-                case c.CommunicationStatus.SendFailed:
+                case c.CommunicationStatus.STATUS_COMMUNICATION_ERROR:
                     return UnitMainStatus.CommunicationsError;
 
                 default:
@@ -295,7 +295,7 @@ namespace CleanCash.Classes
             }
         }
 
-        protected UnitStorageStatus GetUnitStorageStatus(c.Communication comm)
+        protected UnitStorageStatus GetUnitStorageStatus(Communication comm)
         {
             if (comm == null) return UnitStorageStatus.Unknown;
 
@@ -317,7 +317,7 @@ namespace CleanCash.Classes
             }
         }
 
-        protected UnitType GetUnitType(c.Communication comm)
+        protected UnitType GetUnitType(Communication comm)
         {
             if (comm == null) return UnitType.TypeUnknown;
 
@@ -338,7 +338,7 @@ namespace CleanCash.Classes
                     return UnitType.TypeC1F;
 
                 default:
-                    return comm.UnitType;
+                    return (UnitType)comm.UnitType;
             }
         }
 
@@ -347,7 +347,7 @@ namespace CleanCash.Classes
         /// logs only what differs from the last logged state, at a level that follows the main
         /// status, and raises OnChange when something changed.
         /// </summary>
-        protected void UpdateUnitProperties(c.Communication comm)
+        protected void UpdateUnitProperties(Communication comm)
         {
             string origId = Id;
 
@@ -480,7 +480,7 @@ namespace CleanCash.Classes
 
             // Dropping the COM object on Error makes the next status call reopen the port instead
             // of reusing a broken link.
-            if (result == c.CommunicationResult.Error)
+            if (result == c.CommunicationResult.RC_E_FAILURE)
             {
                 // Communication seems to have failed, close port and let
                 // next request handle re-init.
@@ -528,12 +528,12 @@ namespace CleanCash.Classes
                 System.Threading.Thread.Sleep(250);
             }
 
-            var comm = new c.CommunicationClass();
+            var comm = new Communication();
             c.CommunicationResult result = comm.Open(_connectionString);
 
             if (string.IsNullOrEmpty(_apiVersion))
                 UpdateApiInformation();
-            if (result != c.CommunicationResult.OK)
+            if (result != c.CommunicationResult.RC_SUCCESS)
             {
                 throw new CleanCashException(FaultCode.NoConnectionWithUnit, result.ToString(),
                                              string.Format("Error while opening communication."));
@@ -657,16 +657,16 @@ namespace CleanCash.Classes
                 switch(receipt.ReceiptType)
                 {
                     case ReceiptType.Normal: 
-                        receiptType  = c.CommunicationReceipt.ReceiptNormalSales;
+                        receiptType  = c.CommunicationReceipt.RECEIPT_NORMAL;
                         break;
                     case ReceiptType.Kopia:
-                        receiptType = c.CommunicationReceipt.ReceiptCopy;
+                        receiptType = c.CommunicationReceipt.RECEIPT_COPY;
                         break;
                     case ReceiptType.Ovning:
-                        receiptType = c.CommunicationReceipt.ReceiptTraining;
+                        receiptType = c.CommunicationReceipt.RECEIPT_TRAINING;
                         break;
                     case ReceiptType.Profo:
-                        receiptType = c.CommunicationReceipt.ReceiptPro;
+                        receiptType = c.CommunicationReceipt.RECEIPT_PRO_FORMA;
                         break;
                     default:
                         throw new ArgumentOutOfRangeException();

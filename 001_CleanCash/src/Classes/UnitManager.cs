@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using log4net;
 using CleanCash.Classes.Messages;
-using CleanCash_1_1;
+using CleanCash.Api;
 
 namespace CleanCash.Classes
 {
@@ -159,11 +159,11 @@ namespace CleanCash.Classes
         public UnitManager(IPortManager portManager)
         {
             // If reading the API details throws a COMException, the version is shown as "?.?.?".
-            var comm = new CleanCash_1_1.Communication();
+            var comm = new Communication();
             try
             {
-                CommApiDescription = ((ICommunication)comm).ApiDescription;
-                CommApiVersion = ((ICommunication)comm).ApiVersion;
+                CommApiDescription = ((Communication)comm).ApiDescription;
+                CommApiVersion = ((Communication)comm).ApiVersion;
                 Log.DebugFormat("API: {1} v{0}", CommApiVersion, CommApiDescription);
             }
             catch (System.Runtime.InteropServices.COMException)

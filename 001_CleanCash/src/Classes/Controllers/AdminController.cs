@@ -7,11 +7,9 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using CleanCash.Classes.Config;
-using CleanCash.CommLib;
 using HttpServer.MVC.Controllers;
 using HttpServer.MVC.Rendering;
 using log4net;
-using CleanCash.Classes.Managers;
 
 namespace CleanCash.Classes.Controllers
 {

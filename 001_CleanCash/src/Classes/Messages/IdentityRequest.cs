@@ -6,7 +6,7 @@ namespace CleanCash.Classes.Messages {
     /// Adds no fields of its own and carries only the RequestMessage properties, under the
     /// IdentityRequest root in the xccsp namespace.
     /// </summary>
-    [XmlRoot("IdentityRequest", Namespace = "http://www.vendor.example/xccsp")]
+    [XmlRoot("IdentityRequest", Namespace = Common.Xmlns)]
     [Serializable]
     public class IdentityRequest : RequestMessage {
     }

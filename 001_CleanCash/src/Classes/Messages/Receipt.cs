@@ -4,14 +4,6 @@ using System.Xml.Serialization;
 
 namespace CleanCash.Classes.Messages
 {
-  public enum ReceiptType
-  {
-    Normal,
-    Kopia,
-    Ovning,
-    Profo
-  }
-
   [Serializable]
   public abstract class RequestMessage
   {
@@ -23,7 +15,7 @@ namespace CleanCash.Classes.Messages
   }
 
   [Serializable]
-  [XmlRoot("Receipt", Namespace = "http://www.retailinnovation.se/xccsp")]
+  [XmlRoot("Receipt", Namespace = Common.Xmlns)]
   public class Receipt : RequestMessage
   {
     static readonly CultureInfo _cultureInfo = CultureInfo.GetCultureInfo("sv-se");

@@ -7,7 +7,7 @@ using System.Xml.Serialization;
 namespace CleanCash.Classes.Messages
 {
   [Serializable]
-  [XmlRoot("request", Namespace = "http://www.retailinnovation.se/xccsp")]
+  [XmlRoot("request", Namespace = Common.Xmlns)]
   public class RequestEnvelope
   {
     [XmlElement("type")]

@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 namespace CleanCash.Classes.Messages
 {
   [Serializable]
-  [XmlRoot("Vat", Namespace = "http://www.retailinnovation.se/xccsp")]
+  [XmlRoot("Vat", Namespace = Common.Xmlns)]
   public class Vat
   {
     /// <summary>

@@ -9,6 +9,7 @@ using System.Net.Security;
 namespace CleanCash.Tests.Tests
 {
     [TestFixture]
+    [Explicit("Needs certificate files on Windows paths and tests no project code")]
     public class CertTest
     {
         /// <summary>

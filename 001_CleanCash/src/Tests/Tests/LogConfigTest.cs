@@ -9,6 +9,30 @@ namespace CleanCash.Tests.Tests
     [TestFixture]
     public class LogConfigTest
     {
+        private ConfigurationFilesManager _manager;
+
+        /// <summary>
+        /// Installs the test configuration where ConfigurationFilesManager.Load reads it, and a
+        /// context holding that manager.
+        /// </summary>
+        [SetUp]
+        public void SetUp()
+        {
+            _manager = new ConfigurationFilesManager();
+            System.IO.File.Copy(System.IO.Path.Combine(TestContext.CurrentContext.TestDirectory, "CleanCash.Classes.dll.config"), _manager.ExeConfigurationFileName, true);
+            if (!System.IO.File.Exists(_manager.ExeConfigurationFileNameBase))
+                System.IO.File.WriteAllText(_manager.ExeConfigurationFileNameBase, "");
+            CcsContext.ClearCurrent();
+            CcsContext.SetCurrent(new CcsContext(null, null, null, null, null, null, _manager));
+        }
+
+        [TearDown]
+        public void TearDown()
+        {
+            CcsContext.ClearCurrent();
+            _manager.Dispose();
+        }
+
         [Test]
         public void TestGetAppender()
         {

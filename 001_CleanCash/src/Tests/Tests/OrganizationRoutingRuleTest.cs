@@ -25,7 +25,7 @@ namespace CleanCash.Tests.Tests {
 		public void SetUnitId_LongId_Throws()
 		{
 			// This id has 13 digits after the prefix, one more than the 12 allowed.
-			Assert.Throws<ArgumentException>(delegate { _rule.UnitId = "JALVATOR1234567890123"; });
+			Assert.Throws<ArgumentException>(delegate { _rule.UnitId = "RIHTT1234567890123"; });
 		}
 
 
@@ -33,14 +33,14 @@ namespace CleanCash.Tests.Tests {
 		public void SetUnitId_ShortId_Throws()
 		{
 			// This id has 11 digits after the prefix, one fewer than the 12 allowed.
-			Assert.Throws<ArgumentException>(delegate { _rule.UnitId = "JALVATOR12345678901"; });
+			Assert.Throws<ArgumentException>(delegate { _rule.UnitId = "RIHTT12345678901"; });
 		}
 		
 
 		[Test]
 		public void SetUnitId_BadFormat_Throws()
 		{
-			// Fails only because the prefix is not JALVATOR.
+			// Fails only because the prefix is not RIHTT.
 			Assert.Throws<ArgumentException>(delegate { _rule.UnitId = "FOOBA123456789012"; });
 		}
 
@@ -66,9 +66,9 @@ namespace CleanCash.Tests.Tests {
 		{
 			get
 			{
-				yield return new TestCaseData( "1234567890", "JALVATOR123456789012" );
+				yield return new TestCaseData( "1234567890", "RIHTT123456789012" );
 				// Checks that the hyphenated form of the organisation number is also accepted.
-				yield return new TestCaseData("123456-7890", "JALVATOR123456789012");
+				yield return new TestCaseData("123456-7890", "RIHTT123456789012");
 			}
 		}
 	}

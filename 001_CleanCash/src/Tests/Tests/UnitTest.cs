@@ -3,7 +3,7 @@ using CleanCash.Classes.Messages;
 using NUnit.Framework;
 using System;
 using System.Linq;
-using CleanCash_1_1;
+using CleanCash.Api.Interfaces;
 
 namespace CleanCash.Tests.Tests
 {
@@ -26,10 +26,23 @@ namespace CleanCash.Tests.Tests
     [TestFixture]
     public class UnitTest
     {
-        private const string UnitId = "JALVATOR000000001234";
-        private const string WrongUnitId = "JALVATOR999999999999";
+        private const string UnitId = "RIHTT000000001234";
+        private const string WrongUnitId = "RIHTT999999999999";
         private UnitHelper _unit;
         private FakeStatisticsManager _statisticsManager = new FakeStatisticsManager();
+        private DeviceStandIn _device;
+
+        [OneTimeSetUp]
+        public void StartDevice()
+        {
+            _device = new DeviceStandIn("COM42", UnitId);
+        }
+
+        [OneTimeTearDown]
+        public void StopDevice()
+        {
+            _device.Dispose();
+        }
 
         [SetUp]
         public void Setup()
@@ -57,7 +70,7 @@ namespace CleanCash.Tests.Tests
             var res = _unit.RequestStatus(new StatusRequest{OrgNo="5566778899",PosId="TEST"});
             Assert.IsNotNull(res);
             Assert.IsTrue(res.MainStatus==(int)UnitMainStatus.Ok);
-            Assert.IsNotNullOrEmpty(_unit.Id);
+            Assert.That(_unit.Id, Is.Not.Null.And.Not.Empty);
         }
 
         [Test]
