@@ -230,7 +230,9 @@ namespace CleanCash.Service
 		private CleanCashConfigSection Configure(out IPortManager portManager, out IUnitManager unitManager, out TimeSpan statusCheckWorkerInterval, out ISecurityManager securityManager)
 		{
 			Log.Debug("Configure()");
-			CleanCashConfigSection section = System.Configuration.ConfigurationManager.GetSection("CleanCash") as CleanCashConfigSection;
+			// Read from the file on disk: Mono's RefreshSection does not reload a cached section, so
+			// a restart after a config change would otherwise start with the old values.
+			CleanCashConfigSection section = _configurationFilesManager.Load().GetSection("CleanCash") as CleanCashConfigSection;
 			if (section == null)
 				throw new NotSupportedException("No config");
 			// Subscribing on each start is safe only because each start uses a new manager
@@ -242,7 +244,7 @@ namespace CleanCash.Service
 		private void ConfigureRouter(IUnitManager unitManager, out IRoutingTable routingTable)
 		{
 			Log.Debug("ConfigureRouter()");
-			RouterConfigSection routerConfigSection = System.Configuration.ConfigurationManager.GetSection("Router") as RouterConfigSection;
+			RouterConfigSection routerConfigSection = _configurationFilesManager.Load().GetSection("Router") as RouterConfigSection;
 			if (routerConfigSection == null)
 				throw new NotSupportedException("No config");
 

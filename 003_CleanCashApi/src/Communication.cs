@@ -336,6 +336,7 @@ public class Communication: ICommunication_1_1
 		var unitType = (int)_unit.LastType;
 		UnitType = (CommunicationUnitType)unitType;
 		UnitId = _unit.LastIdentity;
+		LicensesInstalled = _unit.LicensesInstalled;
 	}
 	
 	public CommunicationResult CheckPortStatus()

@@ -6,7 +6,7 @@ test opens) and answers CCSP frames on the master side as a control unit would. 
 and storage come from the command line; lines on standard input change them while it runs:
   status N [CODES]   storage N   nak N (answer receipts with NAK N, 0 = off)   silent on|off
 """
-import argparse, hashlib, os, select, sys, tty
+import argparse, hashlib, os, select, signal, sys, tty
 
 
 def lrc(text):
@@ -104,6 +104,7 @@ def main():
     args = parser.parse_args()
     unit = Unit(args)
 
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     master, slave = os.openpty()
     tty.setraw(slave)
     if os.path.lexists(args.link):

@@ -109,9 +109,7 @@ namespace CleanCash.Tests.Tests
             CcsContext.Current.SecurityManager = new SecurityManager(new SecurityRule[0]);
             var dir = Path.Combine(Path.GetTempPath(), "cctls" + Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(dir);
-            var p12 = Path.Combine(dir, "server.p12");
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout " + dir + "/key.pem -out " + dir + "/cert.pem");
-            Run("openssl", "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout pass:p12pass -inkey " + dir + "/key.pem -in " + dir + "/cert.pem -out " + p12);
+            var p12 = MakeCertificate(dir, "p12pass");
 
             int port = FreePort();
             _http = new Http(port, Http.LoadCertificate(p12, "p12pass"), false, false);
@@ -130,6 +128,18 @@ namespace CleanCash.Tests.Tests
                 StringAssert.Contains("<response", answer);
             }
             System.IO.Directory.Delete(dir, true);
+        }
+
+        /// <summary>
+        /// Makes a self-signed PKCS#12 file for localhost with openssl; returns its path.
+        /// </summary>
+        public static string MakeCertificate(string dir, string password)
+        {
+            var p12 = Path.Combine(dir, "server.p12");
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout " + dir + "/key.pem -out " + dir + "/cert.pem");
+            Run("openssl", "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout pass:" + password +
+                " -inkey " + dir + "/key.pem -in " + dir + "/cert.pem -out " + p12);
+            return p12;
         }
 
         private static void Run(string file, string arguments)
