@@ -584,7 +584,7 @@ public class Communication: ICommunication_1_1
 		catch(ArgumentException ex)
 		{
 			HandleReceiptParameterException(unitVersion, ex);
-			return SetResult(CommunicationResult.RC_E_INVALID_PARAMETER);
+			return SetResult(CommunicationResult.RC_E_INVALID_PARAMETER, LastExtendedError);
 		}
 		catch(CcspUnitException ex)
 		{
