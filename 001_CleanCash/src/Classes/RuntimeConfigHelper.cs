@@ -91,7 +91,9 @@ namespace CleanCash.Classes
             CcsContext.Current.ConfigurationFilesManager.SuspendEvents();
             try
             {
-                config.Save();
+                // Full: Mono's default (Modified) save writes only the changed properties of a
+                // section and drops the rest of it from the file.
+                config.Save(ConfigurationSaveMode.Full);
             }
             finally
             {
@@ -207,7 +209,7 @@ namespace CleanCash.Classes
             section.UnitDefaults.StatusCheckInterval = statusCheckInterval;
             // Saved without suspending file events, so the file watcher may also react to this
             // write.
-            config.Save();
+            config.Save(ConfigurationSaveMode.Full);
             ConfigurationManager.RefreshSection("CleanCash");
 
             return true;
@@ -225,7 +227,7 @@ namespace CleanCash.Classes
                 return true;
 
             section.HttpListener.Logging = logging;
-            config.Save();
+            config.Save(ConfigurationSaveMode.Full);
             ConfigurationManager.RefreshSection("CleanCash");
 
             return true;
@@ -265,7 +267,7 @@ namespace CleanCash.Classes
             section.HttpListener.X509Password = password;
             section.HttpListener.AdminConsole = adminConsole;
 
-            config.Save();
+            config.Save(ConfigurationSaveMode.Full);
             ConfigurationManager.RefreshSection("CleanCash");
 
             return true;
@@ -460,7 +462,7 @@ namespace CleanCash.Classes
 
             section.Units.AutoDetect = autoDetect;
 
-            config.Save();
+            config.Save(ConfigurationSaveMode.Full);
             ConfigurationManager.RefreshSection("CleanCash");
         }
     }

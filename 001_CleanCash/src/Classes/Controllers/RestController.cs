@@ -205,17 +205,18 @@ namespace CleanCash.Classes.Controllers
             {
                 case "GET":
                     break;
-                // The route values here are fixed placeholders, not taken from the request.
+                // The route values are taken from the request's form, as AdminController.Routes
+                // does.
                 case "POST":
-                    var posId = "todo";
-                    var orgNo = "todo";
-                    var unitId = "todo";
+                    var posId = Utility.NullStr(Request.Form["PosId"].Value);
+                    var orgNo = Utility.NullStr(Request.Form["OrgId"].Value);
+                    var unitId = Request.Form["UnitId"].Value;
                     RuntimeConfigHelper.AddRoute(posId, orgNo, unitId);
                     break;
                 case "DELETE":
-                    var posId1 = "todo";
-                    var orgNo1 = "todo";
-                    var unitId1 = "todo";
+                    var posId1 = Utility.NullStr(Request.Form["PosId"].Value);
+                    var orgNo1 = Utility.NullStr(Request.Form["OrgId"].Value);
+                    var unitId1 = Request.Form["UnitId"].Value;
                     RuntimeConfigHelper.RemoveRoute(posId1, orgNo1, unitId1);
                     break;
                 default:
