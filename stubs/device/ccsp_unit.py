@@ -111,16 +111,18 @@ def main():
         os.unlink(args.link)
     os.symlink(os.ttyname(slave), args.link)
     print("ready", os.ttyname(slave), flush=True)
-    buffer = ""
+    buffer = commands = ""
     inputs = [master, sys.stdin]
     try:
         while True:
             readable, _, _ = select.select(inputs, [], [])
             if sys.stdin in readable:
-                line = sys.stdin.readline()
-                if not line:
+                data = os.read(sys.stdin.fileno(), 4096).decode()
+                if not data:
                     inputs.remove(sys.stdin)
-                else:
+                commands += data
+                while "\n" in commands:
+                    line, commands = commands.split("\n", 1)
                     unit.command(line)
             if master in readable:
                 buffer += os.read(master, 4096).decode("latin-1")
