@@ -54,11 +54,6 @@ namespace HttpServer
             }
         }
 
-        public bool Contains(string name)
-        {
-            return _items.ContainsKey(name);
-        }
-
         public static HttpInput ParseUrlEncoded(string text, Encoding encoding)
         {
             var input = new HttpInput();

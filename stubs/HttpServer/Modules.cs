@@ -153,11 +153,6 @@ namespace HttpServer.Authentication
         {
         }
 
-        public string Name
-        {
-            get { return "digest"; }
-        }
-
         public bool AuthenticationRequired(IHttpRequest request)
         {
             return _authenticationRequired == null || _authenticationRequired(request);

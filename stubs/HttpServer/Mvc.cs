@@ -28,7 +28,6 @@ namespace HttpServer.MVC.Controllers
 
         public IHttpRequest Request { get; internal set; }
         public IHttpResponse Response { get; internal set; }
-        public IHttpSession Session { get; internal set; }
         public string Id { get; internal set; }
         public string DefaultMethod { get; set; }
 
@@ -103,13 +102,13 @@ namespace HttpServer.MVC
                 return false;
 
             var controller = (RequestController)prototype.Clone();
-            string methodName = parts.Length > 1 && parts[1].Length > 0 ? parts[1] : controller.DefaultMethod;
-            var method = methodName == null ? null : controller.GetType().GetMethod(methodName,
+            Func<string, MethodInfo> find = name => name == null ? null : controller.GetType().GetMethod(name,
                 BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase, null, Type.EmptyTypes, null);
+            var method = find(parts.Length > 1 && parts[1].Length > 0 ? parts[1] : controller.DefaultMethod);
             if (method == null)
             {
-                method = controller.DefaultMethod == null ? null : controller.GetType().GetMethod(controller.DefaultMethod,
-                    BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase, null, Type.EmptyTypes, null);
+                // No action of that name: the default action runs with the rest as its id.
+                method = find(controller.DefaultMethod);
                 if (method == null)
                     return false;
                 if (parts.Length > 1)
@@ -118,7 +117,6 @@ namespace HttpServer.MVC
 
             controller.Request = request;
             controller.Response = response;
-            controller.Session = session;
             controller.Id = parts.Length > 2 ? string.Join("/", parts, 2, parts.Length - 2) : null;
             controller.MethodName = method.Name;
 
@@ -236,13 +234,9 @@ namespace HttpServer.MVC.Rendering
 namespace HttpServer.Helpers
 {
     /// <summary>
-    /// Small HTML helpers for templates.
+    /// Helpers for templates; the project only hands the type to TemplateManager.AddType.
     /// </summary>
     public static class WebHelper
     {
-        public static string Encode(object value)
-        {
-            return System.Web.HttpUtility.HtmlEncode(Convert.ToString(value));
-        }
     }
 }
