@@ -80,14 +80,9 @@ namespace CleanCash.Tests.Tests
             return answer;
         }
 
-        private static string ConfigText()
+        private string ConfigText()
         {
-            return File.ReadAllText(ServiceConfig);
-        }
-
-        private static string ServiceConfig
-        {
-            get { return AppDomain.CurrentDomain.SetupInformation.ConfigurationFile; }
+            return File.ReadAllText(_domainConfig);
         }
 
         [Test]
@@ -178,7 +173,7 @@ namespace CleanCash.Tests.Tests
             }
             finally
             {
-                File.WriteAllText(ServiceConfig, original);
+                File.WriteAllText(_domainConfig, original);
             }
         }
 
