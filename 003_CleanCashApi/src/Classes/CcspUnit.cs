@@ -689,9 +689,9 @@ namespace CleanCash.Api.Classes
 			buf = CcspComposer.ComposeReceiptHeader(r);
 			SendMessageGetResponse(buf, CcspMessage.MessageTypes.Ack);
 
-			// Only "normal" and "copy" receipts ask for a signature, compared case-sensitively.
+			// Only "normal" and "kopia" receipts ask for a signature, compared case-sensitively.
 			// Other types leave LastControlCode empty.
-			if (r.ReceiptType == "normal" || r.ReceiptType == "copy")
+			if (r.ReceiptType == "normal" || r.ReceiptType == "kopia")
 			{
 				buf = CcspComposer.ComposeSignatureRequest();
 				retMessage = SendMessageGetResponse(buf, CcspMessage.MessageTypes.SignatureResponse);
@@ -763,7 +763,7 @@ namespace CleanCash.Api.Classes
 		/// <param name="posId">POS ID.</param>
 		/// <param name="datetime">Date and time in format YYMMDDhhmmss, 060731110524</param>
 		/// <param name="receiptId">Uniqe receipt ID.</param>
-		/// <param name="receiptType">"normal", "copy", "training", or "blank".</param>
+		/// <param name="receiptType">"normal", "kopia", "ovning", or "profo".</param>
 		/// <param name="receiptTotal">Receipt total in format SEK.ORE, 20.50.</param>
 		/// <param name="negativeTotal">Negative total in format SEK.ORE, 20.50.</param>
 		/// <param name="vat1">Vat 1 in format SEK.ORE, 20.50.</param>

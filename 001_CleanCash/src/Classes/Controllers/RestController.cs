@@ -218,7 +218,7 @@ namespace CleanCash.Classes.Controllers
                     var orgNo1 = Utility.NullStr(Request.Form["OrgId"].Value);
                     var unitId1 = Request.Form["UnitId"].Value;
                     RuntimeConfigHelper.RemoveRoute(posId1, orgNo1, unitId1);
-                    break;
+                    return "";
                 default:
                     throw new NotSupportedException(Request.Method);
             }

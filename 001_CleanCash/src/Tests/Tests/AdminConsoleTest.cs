@@ -199,9 +199,7 @@ namespace CleanCash.Tests.Tests
 
             StringAssert.Contains("<posid>pos6</posid>", Post("/rest/routes/pos6", "PosId=pos6&UnitId=" + UnitId));
             Assert.AreEqual(UnitId, CcsContext.Current.RoutingTable.GetDestination("pos6", ""));
-            // The answer after a delete names no route, which the XML writer refuses, so only the
-            // route's removal is checked.
-            HttpTest.Send("DELETE", _url + "/rest/routes/pos6", "PosId=pos6&UnitId=" + UnitId, null, null, out answer, "application/x-www-form-urlencoded");
+            Assert.AreEqual(HttpStatusCode.OK, HttpTest.Send("DELETE", _url + "/rest/routes/pos6", "PosId=pos6&UnitId=" + UnitId, null, null, out answer, "application/x-www-form-urlencoded"));
             Assert.IsNull(CcsContext.Current.RoutingTable.GetDestination("pos6", ""));
             StringAssert.DoesNotContain("pos6", ConfigText());
         }

@@ -80,6 +80,12 @@ namespace CleanCash.Tests.Tests
                 _comm.SendReceipt("200908011015", "17", CommunicationReceipt.RECEIPT_NORMAL, "15,00", "0,00", "25,00;3,00", null, null, null));
             StringAssert.IsMatch("^[0-9A-F]{40}$", _comm.LastControlCode);
             Assert.AreEqual(CommunicationStatus.STATUS_OK, _comm.LastUnitStatus);
+            Assert.AreEqual(CommunicationResult.RC_SUCCESS,
+                _comm.SendReceipt("200908011016", "18", CommunicationReceipt.RECEIPT_COPY, "15,00", "0,00", "25,00;3,00", null, null, null));
+            StringAssert.IsMatch("^[0-9A-F]{40}$", _comm.LastControlCode);
+            Assert.AreEqual(CommunicationResult.RC_SUCCESS,
+                _comm.SendReceipt("200908011017", "19", CommunicationReceipt.RECEIPT_TRAINING, "15,00", "0,00", "25,00;3,00", null, null, null));
+            Assert.AreEqual("", _comm.LastControlCode);
         }
 
         [Test]

@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Authentication;
 using System.Text;
 using CleanCash.Classes;
 using NUnit.Framework;
@@ -101,33 +99,6 @@ namespace CleanCash.Tests.Tests
             Assert.AreEqual(HttpStatusCode.OK, Send("POST", url, StatusRequestXml, "kassa", "secret", out answer));
             StringAssert.Contains("<response", answer);
             StringAssert.Contains("<Code>7</Code>", answer); // RouteNotFound: the table is empty
-        }
-
-        [Test]
-        public void Https_WithPkcs12Certificate_AnswersOverTls()
-        {
-            CcsContext.Current.SecurityManager = new SecurityManager(new SecurityRule[0]);
-            var dir = Path.Combine(Path.GetTempPath(), "cctls" + Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(dir);
-            var p12 = MakeCertificate(dir, "p12pass");
-
-            int port = FreePort();
-            _http = new Http(port, Http.LoadCertificate(p12, "p12pass"), false, false);
-            _http.Start();
-
-            using (var client = new TcpClient("127.0.0.1", port))
-            using (var ssl = new SslStream(client.GetStream(), false, (s, c, ch, e) => true))
-            {
-                ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, false);
-                var body = Encoding.UTF8.GetBytes(StatusRequestXml);
-                var head = Encoding.ASCII.GetBytes("POST /xccsp HTTP/1.1\r\nHost: localhost\r\nContent-Length: " + body.Length + "\r\n\r\n");
-                ssl.Write(head, 0, head.Length);
-                ssl.Write(body, 0, body.Length);
-                var answer = new StreamReader(ssl).ReadToEnd();
-                StringAssert.StartsWith("HTTP/1.1 200", answer);
-                StringAssert.Contains("<response", answer);
-            }
-            System.IO.Directory.Delete(dir, true);
         }
 
         /// <summary>

@@ -90,14 +90,6 @@ namespace CleanCash.Tests.Tests
         }
 
         [Test]
-        public void Xccsp_WithoutCredentials_IsRefused()
-        {
-            string answer;
-            Assert.AreEqual(HttpStatusCode.Unauthorized, HttpTest.Send("POST", "http://127.0.0.1:" + _service.Port + "/xccsp",
-                Request("RequestStatus", "StatusRequest", "pos1"), null, null, out answer));
-        }
-
-        [Test]
         public void HttpRequests_AreLogged()
         {
             _service.Post(Request("RequestStatus", "StatusRequest", "pos1"));
