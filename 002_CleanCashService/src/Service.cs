@@ -89,14 +89,14 @@ namespace CleanCash.Service
 				Log.InfoFormat("Starting service v{0} on platform {1} ({2}, .Net {3})", GetType().Assembly.GetName().Version, Environment.OSVersion.VersionString, Environment.OSVersion.Platform, System.Runtime.InteropServices.RuntimeEnvironment.GetSystemVersion());
 
 				_configurationFilesManager = new ConfigurationFilesManager();
-				_configurationFilesManager.Load();
+				Configuration config = _configurationFilesManager.Load();
 				_statisticsManager = new StatisticsManager();
 
 				// Configure must run after the configuration files manager is loaded, since it
 				// subscribes to its change event and the router registers included files on it.
-				CleanCashConfigSection ccsSection = Configure(out _portManager, out _unitManager, out TimeSpan statusCheckWorkerInterval, out ISecurityManager securityManager);
+				CleanCashConfigSection ccsSection = Configure(config, out _portManager, out _unitManager, out TimeSpan statusCheckWorkerInterval, out ISecurityManager securityManager);
 				IRoutingTable routingTable;
-				ConfigureRouter(_unitManager, out routingTable);
+				ConfigureRouter(config, _unitManager, out routingTable);
 
 				System.Security.Cryptography.X509Certificates.X509Certificate certificate = null;
 				if (ccsSection.HttpListener.HTTPS) certificate = Http.LoadCertificate(ccsSection.HttpListener.X509Certificate, ccsSection.HttpListener.X509Password);
@@ -227,12 +227,12 @@ namespace CleanCash.Service
 		/// <summary>
 		/// Configures CleanCash service from config file and reads values for other variables out of it.
 		/// </summary>
-		private CleanCashConfigSection Configure(out IPortManager portManager, out IUnitManager unitManager, out TimeSpan statusCheckWorkerInterval, out ISecurityManager securityManager)
+		private CleanCashConfigSection Configure(Configuration config, out IPortManager portManager, out IUnitManager unitManager, out TimeSpan statusCheckWorkerInterval, out ISecurityManager securityManager)
 		{
 			Log.Debug("Configure()");
-			// Read from the file on disk: Mono's RefreshSection does not reload a cached section, so
-			// a restart after a config change would otherwise start with the old values.
-			CleanCashConfigSection section = _configurationFilesManager.Load().GetSection("CleanCash") as CleanCashConfigSection;
+			// config is the file on disk as OnStart loaded it: Mono's RefreshSection does not reload a
+			// cached section, so a restart after a config change would otherwise start with the old values.
+			CleanCashConfigSection section = config.GetSection("CleanCash") as CleanCashConfigSection;
 			if (section == null)
 				throw new NotSupportedException("No config");
 			// Subscribing on each start is safe only because each start uses a new manager
@@ -241,10 +241,10 @@ namespace CleanCash.Service
 			return section.Configure(out portManager, out unitManager, out statusCheckWorkerInterval, out securityManager);
 		}
 
-		private void ConfigureRouter(IUnitManager unitManager, out IRoutingTable routingTable)
+		private void ConfigureRouter(Configuration config, IUnitManager unitManager, out IRoutingTable routingTable)
 		{
 			Log.Debug("ConfigureRouter()");
-			RouterConfigSection routerConfigSection = _configurationFilesManager.Load().GetSection("Router") as RouterConfigSection;
+			RouterConfigSection routerConfigSection = config.GetSection("Router") as RouterConfigSection;
 			if (routerConfigSection == null)
 				throw new NotSupportedException("No config");
 

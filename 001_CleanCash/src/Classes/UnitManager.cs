@@ -162,8 +162,8 @@ namespace CleanCash.Classes
             var comm = new Communication();
             try
             {
-                CommApiDescription = ((Communication)comm).ApiDescription;
-                CommApiVersion = ((Communication)comm).ApiVersion;
+                CommApiDescription = comm.ApiDescription;
+                CommApiVersion = comm.ApiVersion;
                 Log.DebugFormat("API: {1} v{0}", CommApiVersion, CommApiDescription);
             }
             catch (System.Runtime.InteropServices.COMException)

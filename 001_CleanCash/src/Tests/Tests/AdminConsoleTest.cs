@@ -199,7 +199,7 @@ namespace CleanCash.Tests.Tests
 
             StringAssert.Contains("<posid>pos6</posid>", Post("/rest/routes/pos6", "PosId=pos6&UnitId=" + UnitId));
             Assert.AreEqual(UnitId, CcsContext.Current.RoutingTable.GetDestination("pos6", ""));
-            Assert.AreEqual(HttpStatusCode.OK, HttpTest.Send("DELETE", _url + "/rest/routes/pos6", "PosId=pos6&UnitId=" + UnitId, null, null, out answer, "application/x-www-form-urlencoded"));
+            Post("/rest/routes/pos6", "PosId=pos6&UnitId=" + UnitId, "DELETE");
             Assert.IsNull(CcsContext.Current.RoutingTable.GetDestination("pos6", ""));
             StringAssert.DoesNotContain("pos6", ConfigText());
         }

@@ -48,6 +48,11 @@ namespace CleanCash.Tests.Tests
             return _comm.SendReceiptEx("5566778899", "pos1", "200908011015", "17", CommunicationReceipt.RECEIPT_NORMAL, total, "0,00", "25,00;3,00", null, null, null);
         }
 
+        private CommunicationResult SendReceipt(CommunicationReceipt type)
+        {
+            return _comm.SendReceipt("200908011015", "17", type, "15,00", "0,00", "25,00;3,00", null, null, null);
+        }
+
         [Test]
         public void OpenAndClose()
         {
@@ -76,15 +81,12 @@ namespace CleanCash.Tests.Tests
             Assert.AreEqual(CommunicationResult.RC_SUCCESS, _comm.RegisterPos("5566778899", "pos1"));
             Assert.AreEqual(CommunicationResult.RC_SUCCESS, _comm.StartReceipt());
             Assert.AreEqual(CommunicationUnitType.UNIT_TYPE_A, _comm.UnitType);
-            Assert.AreEqual(CommunicationResult.RC_SUCCESS,
-                _comm.SendReceipt("200908011015", "17", CommunicationReceipt.RECEIPT_NORMAL, "15,00", "0,00", "25,00;3,00", null, null, null));
+            Assert.AreEqual(CommunicationResult.RC_SUCCESS, SendReceipt(CommunicationReceipt.RECEIPT_NORMAL));
             StringAssert.IsMatch("^[0-9A-F]{40}$", _comm.LastControlCode);
             Assert.AreEqual(CommunicationStatus.STATUS_OK, _comm.LastUnitStatus);
-            Assert.AreEqual(CommunicationResult.RC_SUCCESS,
-                _comm.SendReceipt("200908011016", "18", CommunicationReceipt.RECEIPT_COPY, "15,00", "0,00", "25,00;3,00", null, null, null));
+            Assert.AreEqual(CommunicationResult.RC_SUCCESS, SendReceipt(CommunicationReceipt.RECEIPT_COPY));
             StringAssert.IsMatch("^[0-9A-F]{40}$", _comm.LastControlCode);
-            Assert.AreEqual(CommunicationResult.RC_SUCCESS,
-                _comm.SendReceipt("200908011017", "19", CommunicationReceipt.RECEIPT_TRAINING, "15,00", "0,00", "25,00;3,00", null, null, null));
+            Assert.AreEqual(CommunicationResult.RC_SUCCESS, SendReceipt(CommunicationReceipt.RECEIPT_TRAINING));
             Assert.AreEqual("", _comm.LastControlCode);
         }
 
