@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Configuration.Install;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Text;
 using CleanCash.Classes;
@@ -141,13 +142,16 @@ namespace CleanCash.Service
 		}
 
 		/// <summary>
-		/// Restarts the service in process when a config file changes. The lock keeps overlapping
-		/// change events from interleaving a stop and a start.
+		/// Restarts the service in process when a config file changes. The lock, which OnStop takes
+		/// too, keeps overlapping change events and a stop from interleaving a stop and a start.
 		/// </summary>
 		private void ConfigFilesManagerOnConfigChange(object sender, EventArgs e)
 		{
 			lock (this)
 			{
+				// An event from a manager that a stop has already released restarts nothing.
+				if (sender != _configurationFilesManager)
+					return;
 				Log.Info("Config file changed. Restarting service.");
 				OnStop();
 				// Cached sections must be refreshed after OnStop and before OnStart, or OnStart
@@ -157,7 +161,17 @@ namespace CleanCash.Service
 				System.Configuration.ConfigurationManager.RefreshSection("log4net");
 				// OnStart creates a new configuration files manager and subscribes this handler to
 				// it again, so the disposed manager's subscription is not carried over.
-				OnStart(new string[0]);				
+				try
+				{
+					OnStart(new string[0]);
+				}
+				catch (Exception)
+				{
+					// OnStart has logged the failure and stopped everything; a new manager keeps
+					// watching the file, so that a corrected config starts the service again.
+					_configurationFilesManager = new ConfigurationFilesManager();
+					_configurationFilesManager.OnConfigurationChange += ConfigFilesManagerOnConfigChange;
+				}
 			}
 		}
 
@@ -166,6 +180,7 @@ namespace CleanCash.Service
 		/// status worker, then ports and units. Each field is nulled, so a second call does
 		/// nothing.
 		/// </summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		protected override void OnStop()
 		{
 			AppDomain.CurrentDomain.UnhandledException -= CurrentDomainUnhandledException;

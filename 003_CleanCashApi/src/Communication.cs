@@ -522,7 +522,7 @@ public class Communication: ICommunication_1_1
 		if(unitVersion == 2)
 		{
 			error += 2;
-			if(error >= 11)
+			if(error > 11)
 				error -= 11;
 		}
 		LastExtendedError = error;
@@ -574,7 +574,7 @@ public class Communication: ICommunication_1_1
 					break;
 				default:
 					// Will be handled as an invalid parameter value
-					throw new ArgumentOutOfRangeException("ReceiptType");
+					throw new ArgumentException("ReceiptType");
 			}
 			// Uses the organisation number and POS id stored by RegisterPos or SendReceiptEx.
 			_unit.SendReceipt(OrganisationNumber, PosId, datetime, receiptId, type, receiptTotal, negativeTotal, vat1, vat2, vat3, vat4);

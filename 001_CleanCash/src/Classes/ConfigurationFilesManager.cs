@@ -127,6 +127,8 @@ namespace CleanCash.Classes
 
                 var watcher = new ConfigFileWatcher(filename);
                 watcher.ReloadConfig += ConfigWatcherOnReloadConfig;
+                // A file added while events are suspended stays quiet until ResumeEvents.
+                watcher.EnableRaisingEvents = _suspendEventsCount == 0;
                 _includedConfigWatchers.Add(filename, watcher);
             }
         }

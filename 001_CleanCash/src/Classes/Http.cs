@@ -96,7 +96,7 @@ namespace CleanCash.Classes {
             // With a certificate the server listens for HTTPS on all interfaces, otherwise for
             // plain HTTP.
             if (_x509Certificate != null) {
-                _server.Start(IPAddress.Any, _port, _x509Certificate, SslProtocols.Default, null, false);
+                _server.Start(IPAddress.Any, _port, _x509Certificate, SslProtocols.Tls12, null, false);
             } else {
                 _server.Start(IPAddress.Any, _port);
             }

@@ -97,15 +97,13 @@ namespace CleanCash.Classes
     }
 
     /// <summary>
-    /// Yields configured ports before detected ones and reads the lists without taking the lock.
+    /// Returns configured ports before detected ones, copied under the lock so that the auto-detect
+    /// timer cannot change the lists while a caller enumerates them.
     /// </summary>
     public IEnumerable<PortInfo> Ports()
     {
-      foreach (PortInfo configuredPort in _configuredPorts)
-        yield return configuredPort;
-
-      foreach (PortInfo detectedPort in _detectedPorts)
-        yield return detectedPort;
+      lock (_lock)
+        return _configuredPorts.Concat(_detectedPorts).ToList();
     }
 
     /// <summary>

@@ -18,10 +18,9 @@ namespace CleanCash.Classes {
 	public class PosRoutingRule : RoutingRule 
 	{
 		/// <summary>
-		/// Matches an unescaped '.' or '*' in a POS id. Note that '?' is not in this set, so an id
-		/// with only '?' counts as a specific route.
+		/// Matches an unescaped '?' or '*' in a POS id, the two wildcards that WildcardToRegex knows.
 		/// </summary>
-		private static readonly Regex RegWildcards = new Regex("(?:^|[^\\\\])(?:\\.|\\*)");
+		private static readonly Regex RegWildcards = new Regex("(?:^|[^\\\\])(?:\\?|\\*)");
 
 		private string _posId;
 		private string _unitId;
@@ -133,9 +132,8 @@ namespace CleanCash.Classes {
 
 		public override string GetDestination(string posid, string organizationId)
 		{
-			// The comparison is exact, so the caller must pass the organisation number without a
-			// hyphen for it to match.
-			if (organizationId != OrganizationId) return null;
+			// The hyphen is dropped from the input as the setter drops it from the stored value.
+			if (organizationId == null || organizationId.Replace("-", "") != OrganizationId) return null;
 
 			return UnitId;
 		}

@@ -531,8 +531,6 @@ namespace CleanCash.Classes
             var comm = new Communication();
             c.CommunicationResult result = comm.Open(_connectionString);
 
-            if (string.IsNullOrEmpty(_apiVersion))
-                UpdateApiInformation();
             if (result != c.CommunicationResult.RC_SUCCESS)
             {
                 throw new CleanCashException(FaultCode.NoConnectionWithUnit, result.ToString(),
@@ -542,6 +540,9 @@ namespace CleanCash.Classes
             // Stored only after a successful Open, so a failed open leaves _communication null and
             // the next request tries again.
             _communication = comm;
+            // Read from the new connection, which UpdateApiInformation takes from _communication.
+            if (string.IsNullOrEmpty(_apiVersion))
+                UpdateApiInformation();
         }
 
         protected void OpenCommunication(string portname, int speed, UnitFlow flow)
@@ -686,10 +687,11 @@ namespace CleanCash.Classes
                                                       vatStruct[0], vatStruct[1], vatStruct[2], vatStruct[3]);
 
                 // The unit may have been swapped on the port. Reading the Id after sending catches
-                // a receipt that reached a different unit.
+                // a receipt that reached a different unit; an empty Id is a lost link, which
+                // HandleReturnCode reports.
                 UpdateUnitProperties(_communication);
 
-                if (Id != unitId)
+                if (!string.IsNullOrEmpty(Id) && Id != unitId)
                 {
                     Log.Error(
                         string.Format(

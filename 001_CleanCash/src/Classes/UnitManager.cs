@@ -197,9 +197,10 @@ namespace CleanCash.Classes
         {
             if (_disposed) throw new ObjectDisposedException(ObjectName);
 
-            // Returns the live list without _lock, so callers may see it change while a port
-            // change is being handled.
-            return _units;
+            // Returns a copy taken under _lock, so a port change cannot alter it while callers
+            // enumerate it.
+            lock (_lock)
+                return _units.ToList();
         }
 
         #region IDisposable Implementation

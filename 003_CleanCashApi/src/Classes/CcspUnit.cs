@@ -498,6 +498,16 @@ namespace CleanCash.Api.Classes
 				throw new TimeoutException();
 			}
 
+			// The reply to the last resend has not been parsed yet.
+			try
+			{
+				message = new CcspMessage(resp);
+			}
+			catch (CcspMessageException)
+			{
+				// Ignore
+			}
+
 			// message may still hold a parsed reply of another type, or be null when nothing
 			// parsed.
 			if (message == null || message.MessageType != CcspMessage.MessageTypes.IdentityResponse)

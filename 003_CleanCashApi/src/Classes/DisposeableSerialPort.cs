@@ -22,12 +22,14 @@ public class DisposeableSerialPort: SerialPort
 		GC.SuppressFinalize(_baseStream);
 	}
 	
-	private void Dispose(bool disposing)
+	// Overrides the port's own dispose, so a using block, an IDisposable reference and Close()
+	// come here as well.
+	protected override void Dispose(bool disposing)
 	{
 		if(disposing)
 		{
 			// Errors from the base dispose are ignored so the stream is still disposed.
-			try { base.Dispose(); }
+			try { base.Dispose(disposing); }
 			catch(Exception) {}
 			if(_baseStream != null)
 			{

@@ -77,13 +77,13 @@ namespace CleanCash.Classes.Config
             // Duplicates are logged and ignored, not thrown, so callers see no error.
             foreach (RouteElement e in this)
             {
-                // Empty posId still compares here, so an empty value can match another empty one.
-                if (posId != null && e.PosId == posId)
+                // An empty posId or orgNo is no id, so it never matches another route's empty one.
+                if (!string.IsNullOrEmpty(posId) && e.PosId == posId)
                 {
                     Log.ErrorFormat("Duplicate route for posId '{0}' unitId='{1}'", posId, unitId);
                     return;
                 }
-                if (orgNo != null && e.OrganizationId == orgNo)
+                if (!string.IsNullOrEmpty(orgNo) && e.OrganizationId == orgNo)
                 {
                     Log.ErrorFormat("Duplicate route for orgNo '{0}' unitId='{1}'", orgNo, unitId);
                     return;

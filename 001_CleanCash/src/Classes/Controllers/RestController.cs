@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.IO;
 using System.Text;
 using System.Xml;
 using CleanCash.Classes.Config;
@@ -20,12 +21,30 @@ namespace CleanCash.Classes.Controllers
         }
 
         /// <summary>
-        /// The writer takes the response encoding, but a StringBuilder target always produces a
-        /// UTF-16 declaration.
+        /// A StringWriter that reports the response encoding, so the XML declaration names the
+        /// encoding that the response is sent in.
+        /// </summary>
+        private class EncodedStringWriter : StringWriter
+        {
+            private readonly Encoding _encoding;
+
+            public EncodedStringWriter(StringBuilder sb, Encoding encoding) : base(sb)
+            {
+                _encoding = encoding;
+            }
+
+            public override Encoding Encoding
+            {
+                get { return _encoding; }
+            }
+        }
+
+        /// <summary>
+        /// The declaration takes the response encoding from the writer underneath.
         /// </summary>
         private XmlWriter GetWriter(StringBuilder st)
         {
-            return XmlWriter.Create(st, new XmlWriterSettings {Encoding = Response.Encoding});
+            return XmlWriter.Create(new EncodedStringWriter(st, Response.Encoding), new XmlWriterSettings {Encoding = Response.Encoding});
         }
 
         /// <summary>
@@ -59,7 +78,7 @@ namespace CleanCash.Classes.Controllers
             if (Request.Method != "GET")
                 throw new NotSupportedException("Only GET supported");
 
-            // There is no wrapping element; an unknown id gives a document with no root element.
+            // There is no wrapping element; an unknown id gives an empty answer.
             var ss = new StringBuilder();
             var xw = GetWriter(ss);
             xw.WriteStartDocument();
@@ -69,6 +88,8 @@ namespace CleanCash.Classes.Controllers
                     WriteUnitStatus(unit, xw);
                     break;
                 }
+            if (xw.WriteState == WriteState.Prolog)
+                return "";
             xw.WriteEndDocument();
             xw.Flush();
 
@@ -125,7 +146,7 @@ namespace CleanCash.Classes.Controllers
 
         /// <summary>
         /// The Id from the URL is matched against port name; only the first matching port is
-        /// written.
+        /// written, and an unknown port gives an empty answer.
         /// </summary>
         protected string Units(string port)
         {
@@ -149,6 +170,8 @@ namespace CleanCash.Classes.Controllers
                 }
             }
 
+            if (xw.WriteState == WriteState.Prolog)
+                return "";
             xw.WriteEndDocument();
             xw.Flush();
 
@@ -197,7 +220,7 @@ namespace CleanCash.Classes.Controllers
         }
         /// <summary>
         /// The id is matched against either PosId or OrganizationId; the first matching route is
-        /// returned.
+        /// returned, and an unknown id gives an empty answer.
         /// </summary>
         protected string Routes(string id)
         {
@@ -238,6 +261,8 @@ namespace CleanCash.Classes.Controllers
                     break;
                 }
 
+            if (xw.WriteState == WriteState.Prolog)
+                return "";
             xw.WriteEndDocument();
             xw.Flush();
 

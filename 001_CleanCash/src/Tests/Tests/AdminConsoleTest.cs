@@ -192,6 +192,12 @@ namespace CleanCash.Tests.Tests
             string answer;
             Assert.AreEqual(HttpStatusCode.OK, Get("/rest/status", null, null, out answer));
             StringAssert.Contains("<unit id=\"" + UnitId + "\">0</unit>", answer);
+            StringAssert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\"?>", answer);
+            foreach (var unknown in new[] { "/rest/status/RIHTT000000000099", "/rest/units/nosuchport", "/rest/routes/pos99" })
+            {
+                Assert.AreEqual(HttpStatusCode.OK, Get(unknown, null, null, out answer), unknown);
+                Assert.AreEqual("", answer, unknown);
+            }
             Get("/rest/units", null, null, out answer);
             StringAssert.Contains("<port>/tmp/ccadmin-ttyMU</port>", answer);
             Get("/rest/routes/pos1", null, null, out answer);

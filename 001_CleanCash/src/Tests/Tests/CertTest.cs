@@ -25,11 +25,10 @@ namespace CleanCash.Tests.Tests
             try
             {
                 TestCert(cert);
-                // Assert.Fail throws, but the empty catch below swallows that as well, so this
-                // check can never fail the test.
+                // The catch below lets the failure of Assert.Fail through.
                 Assert.Fail("Did not throw exception");
             }
-            catch
+            catch (System.Exception e) when (!(e is AssertionException))
             { }
 
             cert = new X509Certificate2(@"C:\Users\developer\Documents\Certificates\CleanCashServer\CleanCashServerCert.p12", "<server-certificate-password>");
@@ -42,7 +41,7 @@ namespace CleanCash.Tests.Tests
                 TestCert(icert);
                 Assert.Fail("Did not throw exception");
             }
-            catch 
+            catch (System.Exception e) when (!(e is AssertionException))
             { }
 
             cert = new X509Certificate2(@"C:\Users\developer\Documents\Certificates\CleanCashServer\localhost.p12", "<localhost-certificate-password>");
@@ -56,7 +55,7 @@ namespace CleanCash.Tests.Tests
 
         /// <summary>
         /// Opens a TLS handshake on local port 8081, with this thread as server and a second thread
-        /// as client; the port must be free.
+        /// as client; the port must be free. The client thread has ended when this returns.
         /// </summary>
         private void TestCert(X509Certificate cert)
         {
@@ -66,9 +65,9 @@ namespace CleanCash.Tests.Tests
             // Gives the listener time to come up before the client thread connects.
             Thread.Sleep(500);
 
+            var thread = new Thread(new ThreadStart(clientThread));
             try
             {
-                var thread = new Thread(new ThreadStart(clientThread));
                 thread.Start();
                 using (var client = server.AcceptTcpClient())
                 {
@@ -79,20 +78,30 @@ namespace CleanCash.Tests.Tests
             finally
             {
                 server.Stop();
+                thread.Join();
             }
         }
 
+        /// <summary>
+        /// The server side's outcome is the test's result, so the client's own failure, which
+        /// follows the server's, is caught here and not left to end the test run.
+        /// </summary>
         private static void clientThread()
         {
-            using (var client = new TcpClient("localhost", 8081))
+            try
             {
-                using (var sslStream = new SslStream(client.GetStream()))
+                using (var client = new TcpClient("localhost", 8081))
                 {
-                    // The certificate's subject must match localhost and the certificate must be
-                    // trusted, or the handshake fails.
-                    sslStream.AuthenticateAsClient("localhost");
+                    using (var sslStream = new SslStream(client.GetStream()))
+                    {
+                        // The certificate's subject must match localhost and the certificate must be
+                        // trusted, or the handshake fails.
+                        sslStream.AuthenticateAsClient("localhost");
+                    }
                 }
             }
+            catch (System.Exception)
+            { }
         }
     }
 }

@@ -129,6 +129,9 @@ namespace CleanCash.Tests.Tests
             Assert.AreEqual(CommunicationResult.RC_E_INVALID_PARAMETER, _comm.RegisterPos("55667788", "pos1"));
             Assert.AreEqual(CommunicationResult.RC_E_INVALID_PARAMETER, SendReceiptEx("15.00"));
             Assert.AreEqual(6, _comm.LastExtendedError); // ReceiptTotal, the 4th receipt field, after two ids
+            Assert.AreEqual(CommunicationResult.RC_E_INVALID_PARAMETER, _comm.SendReceiptEx("5566778899", "pos1", "200908011015", "17",
+                (CommunicationReceipt)9, "15,00", "0,00", "25,00;3,00", null, null, null));
+            Assert.AreEqual(5, _comm.LastExtendedError); // ReceiptType, the 3rd receipt field
             try
             {
                 _multiUser.Command("nak 9");

@@ -85,6 +85,22 @@ namespace CleanCash.Tests.Tests
             Assert.AreEqual(1, _manager.PortCount);
         }
 
+        /// <summary>
+        /// A port added while a caller enumerates the ports, as the auto-detect timer may, does not
+        /// break that enumeration.
+        /// </summary>
+        [Test]
+        public void Ports_ChangedWhileEnumerated_EnumerationGoesOn()
+        {
+            _manager.AddPort(new PortInfo { Portname = "COM1" });
+            using (var ports = _manager.Ports().GetEnumerator())
+            {
+                Assert.IsTrue(ports.MoveNext());
+                _manager.AddPort(new PortInfo { Portname = "COM2" });
+                Assert.DoesNotThrow(() => ports.MoveNext());
+            }
+        }
+
         [Test]
         public void AutoDetectPorts()
         {

@@ -28,6 +28,18 @@ namespace CleanCash.Tests.Tests {
             };
             Assert.AreEqual(1, rc.Count);
         }
+        /// <summary>
+        /// The id a route leaves empty is no id, so routes of one kind do not clash on it.
+        /// </summary>
+        [Test]
+        public void Add_RoutesSharingOnlyAnEmptyId_AllAccepted() {
+            var rc = new RoutesCollection() {
+                {"", "1234567890", "RIHTT123456789012"}, {"", "0987654321", "RIHTT123456789012"},
+                {"POS1", "", "RIHTT123456789012"}, {"POS2", "", "RIHTT123456789012"}
+            };
+            Assert.AreEqual(4, rc.Count);
+        }
+
         [Test]
         public void Add_NullUnitId_Throws() {
             var rc = new RoutesCollection();

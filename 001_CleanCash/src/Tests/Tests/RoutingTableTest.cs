@@ -45,6 +45,21 @@ namespace CleanCash.Tests.Tests {
             Assert.AreEqual("RIHTT000000000007", unitId);
         }
 
+        /// <summary>
+        /// '?' makes a wildcard rule, checked after the organisation rules; '.' is a plain
+        /// character, so a dotted id is a specific rule.
+        /// </summary>
+        [Test]
+        public void GetDestination_QuestionMarkAndDotRules_FiledByKind() {
+            _routingTable.AddRoute(new PosRoutingRule { PosId = "pos?", UnitId = "RIHTT000000000007" });
+            _routingTable.AddRoute(new PosRoutingRule { PosId = "pos.1", UnitId = "RIHTT000000000008" });
+            _routingTable.AddRoute(new PosRoutingRule { PosId = "pos*", UnitId = "RIHTT000000000009" });
+
+            Assert.AreEqual("RIHTT000000000006", _routingTable.GetDestination("pos3", "5566779900"));
+            Assert.AreEqual("RIHTT000000000007", _routingTable.GetDestination("pos3", "1111111111"));
+            Assert.AreEqual("RIHTT000000000008", _routingTable.GetDestination("pos.1", "5566779900"));
+        }
+
         [Test]
         public void GetDestination_ValidRoutes_ReturnsCorrectRoute() {
             // Test given POS-ID
@@ -66,6 +81,10 @@ namespace CleanCash.Tests.Tests {
 
             unitId = _routingTable.GetDestination("posxx", "5566779900");
             Assert.AreEqual("RIHTT000000000006", unitId);
+
+            // The hyphenated form that the rule itself accepts
+            unitId = _routingTable.GetDestination("posxx", "556677-8899");
+            Assert.AreEqual("RIHTT000000000005", unitId);
         }
 
         /// <summary>

@@ -134,9 +134,12 @@ namespace CleanCash.Tests.Tests
         {
             using (var service = new ServiceRunner())
             {
+                // A config that fails to start leaves the service watching for the next change.
+                System.IO.File.WriteAllText(ServiceRunner.ConfigPath, service.Config(service.Port, "").Replace("FlowControl=\"None\"", "FlowControl=\"Bogus\""));
+                service.WaitForLog("Service failed to start");
                 int port = HttpTest.FreePort();
                 System.IO.File.WriteAllText(ServiceRunner.ConfigPath, service.Config(port, ""));
-                service.WaitForLog("Config file changed. Restarting service.");
+                service.WaitForLog("Config file changed. Restarting service.", 2);
                 service.WaitForLog("Service started at port " + port);
                 StringAssert.Contains("<type>StatusResponse</type>", service.Post(ServiceTest.Request("RequestStatus", "StatusRequest", "pos1"), port: port));
             }
@@ -152,15 +155,20 @@ namespace CleanCash.Tests.Tests
                 System.IO.File.WriteAllText(ServiceRunner.ConfigPath, service.Config(port, "HTTPS=\"true\" X509Certificate=\"" + p12 + "\" X509Password=\"p12pass\""));
                 service.WaitForLog("Service started at port " + port + " using https.");
                 var previous = ServicePointManager.ServerCertificateValidationCallback;
+                var protocols = ServicePointManager.SecurityProtocol;
                 ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
                 try
                 {
                     StringAssert.Contains("<type>StatusResponse</type>",
                         service.Post(ServiceTest.Request("RequestStatus", "StatusRequest", "pos1"), port: port, scheme: "https"));
+                    // A client that offers only TLS 1.0 gets no answer.
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                    Assert.Throws<WebException>(() => service.Post(ServiceTest.Request("RequestStatus", "StatusRequest", "pos1"), port: port, scheme: "https"));
                 }
                 finally
                 {
                     ServicePointManager.ServerCertificateValidationCallback = previous;
+                    ServicePointManager.SecurityProtocol = protocols;
                 }
             }
         }

@@ -97,5 +97,27 @@ namespace CleanCash.Tests.Tests {
         {
         }
 
+        /// <summary>
+        /// A port change that removes a unit while a caller enumerates the units does not break
+        /// that enumeration.
+        /// </summary>
+        [Test]
+        public void Units_PortRemovedWhileEnumerated_EnumerationGoesOn()
+        {
+            using (var device = new DeviceStandIn(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ccunitsMU"), "RIHTT000020000005"))
+            {
+                var portManager = new PortManager();
+                portManager.AddPort(new PortInfo { Portname = device.Link, Speed = 9600 });
+                using (var manager = new UnitManager(portManager))
+                using (var units = manager.Units().GetEnumerator())
+                {
+                    Assert.IsTrue(units.MoveNext());
+                    portManager.RemovePort(device.Link);
+                    Assert.DoesNotThrow(() => units.MoveNext());
+                    CollectionAssert.IsEmpty(manager.Units());
+                }
+            }
+        }
+
     }
 }
