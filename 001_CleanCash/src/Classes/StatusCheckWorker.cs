@@ -140,6 +140,7 @@ namespace CleanCash.Classes
       {
         _waitHandle.Unregister(_event);
         _waitHandle = null;
+        _event.Close();
       }
       _disposed = true;
     }
