@@ -498,14 +498,17 @@ namespace CleanCash.Api.Classes
 				throw new TimeoutException();
 			}
 
-			// The reply to the last resend has not been parsed yet.
-			try
+			// When all three passes went by, the reply to the last resend has not been parsed yet.
+			if (extraIDsNeeded == 3)
 			{
-				message = new CcspMessage(resp);
-			}
-			catch (CcspMessageException)
-			{
-				// Ignore
+				try
+				{
+					message = new CcspMessage(resp);
+				}
+				catch (CcspMessageException)
+				{
+					// Ignore
+				}
 			}
 
 			// message may still hold a parsed reply of another type, or be null when nothing

@@ -44,7 +44,7 @@ namespace CleanCash.Classes.Controllers
         /// </summary>
         private XmlWriter GetWriter(StringBuilder st)
         {
-            return XmlWriter.Create(new EncodedStringWriter(st, Response.Encoding), new XmlWriterSettings {Encoding = Response.Encoding});
+            return XmlWriter.Create(new EncodedStringWriter(st, Response.Encoding));
         }
 
         /// <summary>
