@@ -137,6 +137,8 @@ namespace CleanCash.Tests.Tests
                 // A config that fails to start leaves the service watching for the next change.
                 System.IO.File.WriteAllText(ServiceRunner.ConfigPath, service.Config(service.Port, "").Replace("FlowControl=\"None\"", "FlowControl=\"Bogus\""));
                 service.WaitForLog("Service failed to start");
+                // The new watcher is set up just after that line is logged.
+                System.Threading.Thread.Sleep(1000);
                 int port = HttpTest.FreePort();
                 System.IO.File.WriteAllText(ServiceRunner.ConfigPath, service.Config(port, ""));
                 service.WaitForLog("Config file changed. Restarting service.", 2);
