@@ -54,20 +54,6 @@ public List<string> Fields { get; private set; }
 public MessageTypes MessageType { get; private set; }
 public NakErrors Error { get; private set; }
 
-/// <summary>
-/// XOR of the low byte of every char, so an empty string gives 0. Example: "AB" gives 0x41 ^ 0x42 =
-/// 0x03.
-/// </summary>
-private static byte CalculateLrc(string message)
-{
-	if(message == null)
-		throw new ArgumentNullException();
-	byte lrc = 0;
-	foreach(char c in message)
-		lrc ^= (byte)(c & 0xFF);
-	return lrc;
-}
-
 public CcspMessage(string message)
 {
 	if(message == null)
@@ -86,14 +72,14 @@ public CcspMessage(string message)
 	// The three hex digits after "#!#" must equal the length without CR plus one, so a 20-char
 	// frame declares "015". A declared 0 wraps to uint.MaxValue and is rejected.
 	if (!uint.TryParse(message.Substring(3, 3), System.Globalization.NumberStyles.HexNumber, null, out hexLen)
-		|| (long)(hexLen - 1) != messageLength)
+		|| hexLen - 1 != messageLength)
 			throw new CcspMessageException(CcspMessageException.ErrorType.InvalidLength);
 	// Check LRC
 	byte lrc;
 	// With a CR this substring ends in it. HexNumber allows trailing white space, so the CR still
 	// parses.
 	if(!byte.TryParse(message.Substring(messageLength - 2), System.Globalization.NumberStyles.HexNumber, null, out lrc)
-		|| CalculateLrc(message.Substring(0, messageLength - 2)) != lrc)
+		|| CcspComposer.CalculateLrc(message.Substring(0, messageLength - 2)) != lrc)
 		throw new CcspMessageException(CcspMessageException.ErrorType.InvalidLrc);
 	//
 	MessageInfo messageInfo;
