@@ -81,8 +81,7 @@ public class Communication: ICommunication_1_1
 		{
 			if(_disposed)
 				throw new ObjectDisposedException(ObjectName);
-			var version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-			return version;
+			return Assembly.GetExecutingAssembly().GetName().Version.ToString();
 		}
 	}
 	
@@ -327,14 +326,11 @@ public class Communication: ICommunication_1_1
 	{
 		// The unit's enums are mapped by numeric value, so both enum sets must keep matching
 		// numbers.
-		int lastStatus = (int)_unit.LastUnitStatus;
-		LastUnitStatus = (CommunicationStatus)lastStatus;
-		lastStatus = (int)_unit.LastStorageStatus;
-		LastStorageStatus = (CommunicationStorage)lastStatus;
+		LastUnitStatus = (CommunicationStatus)_unit.LastUnitStatus;
+		LastStorageStatus = (CommunicationStorage)_unit.LastStorageStatus;
 		LastUnitStatusCodeList = _unit.LastUnitStatusCodeList;
 		UnitVersion = _unit.LastUnitVersion;
-		var unitType = (int)_unit.LastType;
-		UnitType = (CommunicationUnitType)unitType;
+		UnitType = (CommunicationUnitType)_unit.LastType;
 		UnitId = _unit.LastIdentity;
 		LicensesInstalled = _unit.LicensesInstalled;
 	}
@@ -353,7 +349,7 @@ public class Communication: ICommunication_1_1
 		}
 		catch(Exception)
 		{
-			return SetResult(CommunicationResult.RC_E_FAILURE, 305);
+			return SetResult(CommunicationResult.RC_E_FAILURE, (int)CommunicationExtendedError.EMsgComFailure);
 		}
 		return SetResult(CommunicationResult.RC_SUCCESS);
 	}
@@ -381,15 +377,15 @@ public class Communication: ICommunication_1_1
 		{
 			// Extended codes are 305 for timeout, 801 for access denied and 800 for I/O error.
 			// Other exceptions propagate.
-			return SetResult(CommunicationResult.RC_E_FAILURE, 305);
+			return SetResult(CommunicationResult.RC_E_FAILURE, (int)CommunicationExtendedError.EMsgComFailure);
 		}
 		catch(UnauthorizedAccessException)
 		{
-			return SetResult(CommunicationResult.RC_E_FAILURE, 801);
+			return SetResult(CommunicationResult.RC_E_FAILURE, (int)CommunicationExtendedError.EAccessException);
 		}
 		catch(System.IO.IOException )
 		{
-			return SetResult(CommunicationResult.RC_E_FAILURE, 800);
+			return SetResult(CommunicationResult.RC_E_FAILURE, (int)CommunicationExtendedError.EIoException);
 		}
 		return SetResult(CommunicationResult.RC_SUCCESS);
 	}
@@ -592,15 +588,15 @@ public class Communication: ICommunication_1_1
 		}
 		catch(TimeoutException)
 		{
-			return SetResult(CommunicationResult.RC_E_FAILURE, 305);
+			return SetResult(CommunicationResult.RC_E_FAILURE, (int)CommunicationExtendedError.EMsgComFailure);
 		}
 		catch(UnauthorizedAccessException)
 		{
-			return SetResult(CommunicationResult.RC_E_FAILURE, 801);
+			return SetResult(CommunicationResult.RC_E_FAILURE, (int)CommunicationExtendedError.EAccessException);
 		}
 		catch(System.IO.IOException)
 		{
-			return SetResult(CommunicationResult.RC_E_FAILURE, 800);
+			return SetResult(CommunicationResult.RC_E_FAILURE, (int)CommunicationExtendedError.EIoException);
 		}
 		return SetResult(CommunicationResult.RC_SUCCESS);
 	}

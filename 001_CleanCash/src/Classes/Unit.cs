@@ -219,7 +219,7 @@ namespace CleanCash.Classes
             LastAccess = DateTime.Now;
             // With no open communication the extended error is taken as 801, which the check below
             // classes as a connection failure.
-            int extended = _communication != null ? _communication.LastExtendedError : 801;
+            int extended = _communication != null ? _communication.LastExtendedError : (int)CommunicationExtendedError.EAccessException;
 
             if (result == c.CommunicationResult.RC_E_INVALID_PARAMETER)
             {
@@ -237,7 +237,9 @@ namespace CleanCash.Classes
 
             // Only these extended errors count as a lost link. Any other Error result falls
             // through to ServerInternalError.
-            if (result == c.CommunicationResult.RC_E_FAILURE && (extended == 305 || extended == 800 || extended == 801))
+            if (result == c.CommunicationResult.RC_E_FAILURE && (extended == (int)CommunicationExtendedError.EMsgComFailure ||
+                                                                 extended == (int)CommunicationExtendedError.EIoException ||
+                                                                 extended == (int)CommunicationExtendedError.EAccessException))
                 throw new CleanCashException(FaultCode.NoConnectionWithUnit, "UNIT_COMM_ERROR",
                                              string.Format("Could not communicate with unit on port {0} when calling {1}. Extended error: {2}.", Portname, action, extended));
 
