@@ -68,8 +68,7 @@ namespace CleanCash.Classes
             var asmname = asmbly.GetName().ToString();
             // The assembly display name is "Name, Version=..., ..."; the part before the first
             // comma plus ".exe" gives the file name, for example "CCServer.exe".
-            var filename = asmname.Split(new[] { ',' })[0] + ".exe";
-            return filename; 
+            return asmname.Split(new[] { ',' })[0] + ".exe";
         }
 
         #region Lock objects
@@ -178,10 +177,9 @@ namespace CleanCash.Classes
 
             try
             {
-                var exe = ExeConfigurationFileNameBase;
                 // Opens the file fresh from disk each time, unlike GetSection, which returns the
                 // cached section.
-                return ConfigurationManager.OpenExeConfiguration(exe); 
+                return ConfigurationManager.OpenExeConfiguration(ExeConfigurationFileNameBase);
             }
             catch (ConfigurationErrorsException)
             {

@@ -41,8 +41,7 @@ namespace CleanCash.Classes {
                 throw new ObjectDisposedException(ToString());
 
             lock (this) {
-                var exists = _units.Find(u => u.Id == id);
-                return exists;
+                return _units.Find(u => u.Id == id);
             }
         }
 
@@ -57,8 +56,7 @@ namespace CleanCash.Classes {
 
             lock (this)
             {
-                var exists = _units.FindAll(u => u.Portname == port);
-                return exists;
+                return _units.FindAll(u => u.Portname == port);
             }
         }
 

@@ -131,9 +131,7 @@ namespace CleanCash.Classes
                     }
                     foreach (var port in ports)
                     {
-                        var p = port;
-                        // p is copied so the lambda captures this iteration's port.
-                        bool exists = _units.Any(unit => unit.Portname == p.Portname);
+                        bool exists = _units.Any(unit => unit.Portname == port.Portname);
                         if (!exists)
                         {
                             var unit = CreateUnit(port);

@@ -17,8 +17,7 @@ namespace CleanCash.Classes.Config
 
     private static string GetDefaultFile()
     {
-      var configFile = Assembly.GetEntryAssembly().Location + ".config";
-      return configFile;
+      return Assembly.GetEntryAssembly().Location + ".config";
     }
 
     public ConfigFileWatcher() : this(GetDefaultFile())

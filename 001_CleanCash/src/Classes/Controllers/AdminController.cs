@@ -102,7 +102,7 @@ namespace CleanCash.Classes.Controllers
             // status checks.
             CheckUser();
 
-            var units = new List<IUnit>();
+            List<IUnit> units;
             var unitManager = CcsContext.Current.UnitManager;
             // The unit list is copied under the manager's lock so that status checks below run
             // without holding it, and changes to the manager's units during the checks do not
@@ -440,8 +440,7 @@ namespace CleanCash.Classes.Controllers
             if (section == null || !section.HttpListener.HTTPS)
                 return null;
 
-            var certObj = CcsContext.Current.HttpServer.GetCertificate();
-            return certObj as X509Certificate2;
+            return CcsContext.Current.HttpServer.GetCertificate() as X509Certificate2;
         }
 
         ///<summary>
@@ -514,9 +513,7 @@ namespace CleanCash.Classes.Controllers
         public List<string> GetConfigurablePorts()
         {
             // Lists every serial port name the system reports, whether configured or not.
-            var comports = new List<string>(System.IO.Ports.SerialPort.GetPortNames());
-
-            return comports;
+            return new List<string>(System.IO.Ports.SerialPort.GetPortNames());
         }
 
         ///<summary>
@@ -527,9 +524,7 @@ namespace CleanCash.Classes.Controllers
             var ports = CcsContext.Current.PortManager.Ports();
             
             // Only ports the port manager found by autodetection are returned, by name.
-            var comports = ports.Where(port => port.IsAutoDetected).Select(port => port.Portname).ToList();
-
-            return comports;
+            return ports.Where(port => port.IsAutoDetected).Select(port => port.Portname).ToList();
         }
 
         ///<summary>
