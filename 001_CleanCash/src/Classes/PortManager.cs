@@ -126,14 +126,14 @@ namespace CleanCash.Classes
         var cports = _configuredPorts.Select(cp => cp.Portname);
 
         // Found ports that are not configured
-        var removed = ports.Except(cports);
+        var unconfiguredPorts = ports.Except(cports);
 
         // Detect which detected ports was lost or moved
         var dports = _detectedPorts.Select(dp => dp.Portname);
         // A detected port is dropped when it is missing from the candidates, either because it was
         // unplugged or because it is now configured. ToList matters because the removals below
         // change the list this query reads from.
-        var removedAutoPorts = dports.Except(removed).ToList();
+        var removedAutoPorts = dports.Except(unconfiguredPorts).ToList();
 
         // Mark differences
         foreach (var removedPort in removedAutoPorts)
@@ -144,7 +144,7 @@ namespace CleanCash.Classes
 
         // Example: if the candidates are COM3 and COM4 and COM3 is already detected, only COM4 is
         // added.
-        var added = removed.Except(dports);
+        var added = unconfiguredPorts.Except(dports);
 
         foreach (var addedPort in added)
         {

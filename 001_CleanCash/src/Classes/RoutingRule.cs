@@ -74,19 +74,19 @@ namespace CleanCash.Classes {
 			// convert a filter which may use the wildcards '*' and '?'
 			// to an anchored regex string
 
-			const string pattern_pass2 = @"\*";
-			const string pattern_pass2r = @".*";
+			const string escapedStar = @"\*";
+			const string anyCharacters = @".*";
 
-			const string pattern_pass3 = @"\?";
-			const string pattern_pass3r = @".";
+			const string escapedQuestionMark = @"\?";
+			const string anyCharacter = @".";
 
 			var sb = new StringBuilder( );
 			sb.Append("^");
 			// Escape turns '*' into "\*" and '?' into "\?". Those escaped forms are what the
 			// Replace calls look for.
 			sb.Append(Regex.Escape(pattern).
-					  Replace(pattern_pass2, pattern_pass2r).
-					  Replace(pattern_pass3, pattern_pass3r));
+					  Replace(escapedStar, anyCharacters).
+					  Replace(escapedQuestionMark, anyCharacter));
 			sb.Append("$");
 			return sb.ToString();
 		}

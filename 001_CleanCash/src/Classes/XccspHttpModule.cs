@@ -68,9 +68,9 @@ namespace CleanCash.Classes
                     {
                         requestXml = sr.ReadToEnd();
                     }
-                    using (var sw = XmlReader.Create(new StringReader(requestXml)))
+                    using (var reader = XmlReader.Create(new StringReader(requestXml)))
                     {
-                        requestEnvelope = RequestEnvelope.Deserialize(sw);
+                        requestEnvelope = RequestEnvelope.Deserialize(reader);
                     }
                 }
                 catch (Exception e)

@@ -27,23 +27,23 @@ namespace CleanCash.Classes.Config
 
         public void Remove(string posid, string org, string unitId)
         {
-            // Count ends as the index of the first entry matching all three values, or as Count
-            // when none matches.
-            var count = 0;
+            // Index ends at the first entry matching all three values, or at Count when none
+            // matches.
+            var index = 0;
             foreach (RouteElement e in this)
             {
                 // NullStr lets a missing attribute match a null or empty argument, so routes set
                 // by only one id can be found.
                 if (Utility.NullStr(e.PosId) == Utility.NullStr(posid) && Utility.NullStr(e.OrganizationId) == Utility.NullStr(org) && e.UnitId == unitId)
                     break; // match!
-                count++;
+                index++;
             }
 
             // Reaching Count means the loop ran out without a match.
-            if (count >= Count)
+            if (index >= Count)
                 throw new ArgumentException("Route not found");
 
-            BaseRemoveAt(count);
+            BaseRemoveAt(index);
         }
 
         public void Add(string posId, string orgNo, string unitId)
