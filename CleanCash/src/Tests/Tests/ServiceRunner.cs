@@ -7,7 +7,7 @@ using NUnit.Framework;
 namespace CleanCash.Tests.Tests
 {
     /// <summary>
-    /// Runs CCServer.exe through the README's start command (002_CleanCashService/ccserver.sh)
+    /// Runs CCServer.exe through the README's start command (CleanCashService/ccserver.sh)
     /// with a config of its own and two device stand-ins: a multi-user unit and a type A unit.
     /// </summary>
     public sealed class ServiceRunner : IDisposable
@@ -41,9 +41,9 @@ namespace CleanCash.Tests.Tests
             var root = DeviceStandIn.RepositoryRoot;
             var configuration = Path.GetFileName(Path.GetDirectoryName(TestContext.CurrentContext.TestDirectory.TrimEnd('/')));
             var info = new ProcessStartInfo("bash", string.Format("-c 'exec bash \"{0}\" > \"{1}\" 2>&1'",
-                Path.Combine(root, "002_CleanCashService", "ccserver.sh"), Path.Combine(_dir, "console.log"))) { UseShellExecute = false };
+                Path.Combine(root, "CleanCashService", "ccserver.sh"), Path.Combine(_dir, "console.log"))) { UseShellExecute = false };
             info.EnvironmentVariables["CCSERVER_HOME"] = Path.Combine(_dir, "home");
-            info.EnvironmentVariables["CCSERVER_BIN"] = Path.Combine(root, "002_CleanCashService", "bin", configuration, "net48");
+            info.EnvironmentVariables["CCSERVER_BIN"] = Path.Combine(root, "CleanCashService", "bin", configuration, "net48");
             info.EnvironmentVariables.Remove("LD_PRELOAD");
             _process = Process.Start(info);
             WaitForLog("Service started at port " + Port);
